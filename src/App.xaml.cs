@@ -1,4 +1,7 @@
+using CommunityToolkit.Mvvm.Messaging;
+using CommunityToolkit.Mvvm.Messaging.Messages;
 using System;
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Maui.ApplicationModel;
@@ -7,6 +10,17 @@ namespace D_Judge;
 
 public partial class App : Application
 {
+    /// <summary>
+    /// Shared through a static field so code without a reference to this instance can reach the
+    /// same settings.
+    /// </summary>
+    public static Settings dataStore;
+    public static readonly CultureInfo const_CI = new CultureInfo("en-GB");
+    public static CultureInfo ci = const_CI;
+
+    public string LogFile;
+    public StreamWriter writer;
+
     public Scores scores; // Active session scores
     public Settings settings; // Global settings for session
     public Data data;
@@ -26,7 +40,19 @@ public partial class App : Application
     /// </summary>
     public App(WifiLockService wifiLockService)
     {
+        // Only the thread running the constructor gets en-GB; other threads keep their own
+        // culture.
+        Thread.CurrentThread.CurrentCulture = ci;
+
         InitializeComponent();
+
+        string LogFolder = FileSystem.Current.AppDataDirectory;
+        // The timestamp goes down to fractions of a second, so each launch gets its own log file.
+        LogFile = $"{LogFolder}/Log_{DateTime.Now.ToString("yyyyMMddHHmmss_fffff")}.txt";
+        var temp = File.Create(LogFile); temp.Close();
+        // The StreamWriter opens the empty file just created and stays open for the app's
+        // lifetime.
+        writer = new StreamWriter(LogFile);
 
         hostIPAddress = Utils.GetMyIPAddress();
      
@@ -61,6 +87,8 @@ public partial class App : Application
         // initialisers read them through Application.Current.
         scores = new Scores();
         settings = new Settings();
+        settings.LoadSettings();
+        App.dataStore = settings;
 
         data = new Data();
 
@@ -77,6 +105,18 @@ public partial class App : Application
         {
             BackgroundColor = Colors.PeachPuff
         };
+
+        // A true value from any sender marks the scores view as busy and false clears it, through
+        // Settings.BusyUpdating.
+        WeakReferenceMessenger.Default.Register<UpdateHomeMessage>(this, OnUpdateHomeMessage);
+    }
+
+    protected override void OnStart() { }
+    protected override void OnSleep() { }
+
+    public void OnUpdateHomeMessage(object recipient, UpdateHomeMessage message)
+    {
+        dataStore.BusyUpdating = message.Value;
     }
 
     protected override void OnResume()
@@ -105,4 +145,8 @@ public partial class App : Application
             }
         });
     }
+}
+public class UpdateHomeMessage : ValueChangedMessage<bool>
+{
+    public UpdateHomeMessage(bool value) : base(value) { }
 }

@@ -73,8 +73,8 @@ namespace D_Judge
             scores.GymnastID = 0;
             scores.Round = 1;
 
-            // Only slots 0 to 10 are reset here; the two later slots read from the database are
-            // not touched.
+            // Only the skills and the penalty (slots 0 to 10) are reset here; the bonus and clear
+            // slots are not touched.
             for (int i = 0; i < 11; i++)
             {
                 scores.Tariffs[i] = noScore;
@@ -271,12 +271,14 @@ namespace D_Judge
                         {
                             if (reader2.Read())
                             {
-                                // Copies 13 columns, D1 to D11 then Pen and Bon, into
-                                // Tariffs[0..12]; the Entrant column is not copied.
-                                for (int i = 0; i <= 12; i++)
+                                // D1 to D10 go to Tariffs[0..9], Pen (column 11) and Bon (column 12)
+                                // to their own slots; D11 and the Entrant column are not copied.
+                                for (int i = 0; i < Scores.maxSkills; i++)
                                 {
                                     scores.Tariffs[i] = Utils.SafeStringToInt(reader2[i].ToString(), noScore);
                                 }
+                                scores.Tariffs[Scores.PenaltyIndex] = Utils.SafeStringToInt(reader2[11].ToString(), noScore);
+                                scores.Tariffs[Scores.BonusIndex] = Utils.SafeStringToInt(reader2[12].ToString(), noScore);
                             }
                             else
                             {
@@ -481,8 +483,8 @@ namespace D_Judge
                     SQL += "-" + scores.GymnastID.ToString() + ","; // Negate Gymnast ID to mark final scores
                     SQL += scores.Round.ToString();
 
-                    // Writes Tariffs[0..11] into D1..D10, Pen and Bon, so D11 is never saved and
-                    // Tariffs[11] lands in Bon.
+                    // Writes Tariffs[0..11] into D1..D10, Pen (PenaltyIndex) and Bon (BonusIndex);
+                    // D11 is not saved.
                     for (int i = 1; i <= 12; i++)
                     {
                         SQL += "," + scores.Tariffs[i-1].ToString();

@@ -172,6 +172,7 @@ namespace D_Judge
                                             case "Mess":
                                                 {
                                                     txt = parts[5];
+                                                    WeakReferenceMessenger.Default.Send(new SendItemMessage(txt));
                                                     break;
                                                 }
                                         } // switch
