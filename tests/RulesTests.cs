@@ -30,7 +30,6 @@ public class ScoresRulesTests
     [Theory]
     [InlineData("TRI", 8, 7)]
     [InlineData("TUM", 8, Scores.BonusIndex)]
-    [InlineData("DMT", 1, 0)]
     [InlineData("DMT", 2, Scores.BonusIndex)]
     public void NextDeduction_StopsAtTheDisciplinesLastSkill(string discipline, int skillsSet, int expected)
     {

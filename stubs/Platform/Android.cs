@@ -18,7 +18,7 @@ namespace Java.Lang
 
 namespace Android.Runtime
 {
-    public enum JniHandleOwnership { DoNotTransfer, TransferLocalRef, TransferGlobalRef }
+    public enum JniHandleOwnership { DoNotTransfer }
 
     public static class Extensions
     {
@@ -110,7 +110,7 @@ namespace Android.Content.PM
         SmallestScreenSize = 0x800, Density = 0x1000
     }
 
-    public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1 }
+    public enum ScreenOrientation { Landscape = 0 }
 }
 
 namespace Android.App
@@ -162,7 +162,7 @@ namespace Android.Net
 
 namespace Android.Net.Wifi
 {
-    public enum WifiMode { Full = 1, ScanOnly = 2, FullHighPerf = 3, FullLowLatency = 4 }
+    public enum WifiMode { Full = 1 }
 
     public class WifiInfo : Java.Lang.Object
     {
