@@ -663,13 +663,13 @@ namespace D_Judge
 
             if (LastSQLError.Contains("No route to host"))
             {
-                LastSQLError = "Unable to contact the competition database server (" + settings.DBServer + ") - 'failed to connect' reported.\n\n";
+                LastSQLError = "Unable to contact the competition database server (" + settings.DBServer + ") - 'no route to host' reported.\n\n";
                 LastSQLError += "Please check the server address in Settings and verify your wi-fi connection and configuration.";
             }
 
             if (LastSQLError.Contains("Failed to connect to"))
             {
-                LastSQLError = "Unable to contact the competition database server (" + settings.DBServer + ") - 'no route to host' reported.\n\n";
+                LastSQLError = "Unable to contact the competition database server (" + settings.DBServer + ") - 'failed to connect' reported.\n\n";
                 LastSQLError += "Please check the server address in Settings and verify your wi-fi connection and configuration.";
             }
             if (LastSQLError.Contains("Could not resolve host"))

@@ -71,8 +71,7 @@ public partial class MainPage : ContentPage
     }
     void ShowLoaded()
     {
-        if (!data.LoadedOK)
-            lStatus.Text = DataError();
+        lStatus.Text = data.LoadedOK ? " " : DataError();
         ShowScores();
     }
     void ShowStatus(string Message)
@@ -81,11 +80,13 @@ public partial class MainPage : ContentPage
         ShowScores();
     }
     /// <summary>
-    /// The friendly error first, then the SQL error, or the info message where there is none.
+    /// The info message alone where there is no SQL error; otherwise the friendly error, then the SQL error.
     /// </summary>
     string DataError()
     {
-        return data.LastFriendlyError + "\n" + (string.IsNullOrEmpty(data.LastSQLError) ? data.LastInfoMessage : data.LastSQLError);
+        if (string.IsNullOrEmpty(data.LastSQLError) && !string.IsNullOrEmpty(data.LastInfoMessage))
+            return data.LastInfoMessage;
+        return data.LastFriendlyError + "\n" + data.LastSQLError;
     }
     void ShowScores()
     {
@@ -107,13 +108,15 @@ public partial class MainPage : ContentPage
     }
     /// <summary>
     /// A tariff is typed in points (1.4) and stored in tenths (14); an empty or unreadable entry
-    /// stores -1, no score.
+    /// stores -1, no score; the entry then shows what was stored.
     /// </summary>
     void Tariff_Completed(object Sender, EventArgs e)
     {
         Entry entry = (Entry)Sender;
-        scores.Tariffs[Array.IndexOf(tariffEntries, entry)] =
+        int index = Array.IndexOf(tariffEntries, entry);
+        scores.Tariffs[index] =
             double.TryParse(entry.Text, NumberStyles.Float, App.ci, out double tariff) ? (int)Math.Round(tariff * 10) : -1;
+        entry.Text = Utils.TariffToText(scores.Tariffs[index]);
         ShowTotal();
     }
     async void Submit_Clicked(object Sender, EventArgs e)
@@ -175,6 +178,10 @@ public partial class MainPage : ContentPage
         scaleFont = settings.ActualTextScale(24, Scale);
         lClub.FontSize = scaleFont;
         lClass.FontSize = scaleFont;
+        lLabel.FontSize = scaleFont;
+        lGrade.FontSize = scaleFont;
+        lGender.FontSize = scaleFont;
+        lAgeGroup.FontSize = scaleFont;
         btnSubmit.FontSize = scaleFont;
         btnSettings.FontSize = scaleFont;
         btnScoreCard.FontSize = scaleFont;

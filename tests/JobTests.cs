@@ -47,9 +47,15 @@ public class JobTests(TabletFixture fixture)
     public void Next_ShowsTheGymnastWithOneEntryASkillForTheRound()
     {
         Sql("INSERT INTO Entrants VALUES (102, 'Bea Jones', 'Bounce', 'B', 'F', '13-14', 1) ON CONFLICT DO NOTHING");
+        Sql("DELETE FROM PanelStatus");
+        Send("TScore|Next|1|9|2|102");
+        Assert.True(Eventually(() => Show().Contains("lStatus: There is currently no gymnast selected for scoring on panel 1")), Show());
         Current(102, "Bea Jones", round: 2);
+        Assert.True(Eventually(() => Show().Contains("lStatus:  \n")), Show());
         string screen = Show();
         Assert.Contains("lClub: Bounce", screen);
+        Assert.Contains("lLabel: L\n", screen);
+        Assert.Contains("lAgeGroup: 13-14", screen);
         Assert.Contains("eT8: [-]", screen);
         Assert.DoesNotContain("eT9:", screen);
         Assert.Equal("NoScore", Sql("SELECT StatusJ9 FROM PanelStatus WHERE Entrant = 102"));
@@ -77,7 +83,9 @@ public class JobTests(TabletFixture fixture)
         Current(101, "Alex Smith");
         Tablet.Command("type eT1 1.4");
         Assert.Contains("lTotal: 3.4", Tablet.Command("type eT2 2.0"));
-        Assert.Contains("lTotal: 1.4", Tablet.Command("type eT2 two"));
+        string screen = Tablet.Command("type eT2 two");
+        Assert.Contains("lTotal: 1.4", screen);
+        Assert.Contains("eT2: [-]", screen);
         Assert.Equal(-1, Scores.Tariffs[1]);
     }
 
@@ -97,7 +105,7 @@ public class JobTests(TabletFixture fixture)
 
         Sql("UPDATE PanelStatus SET Status = 'Approved'");
         Tablet.Command("tap btnSubmit");
-        Assert.True(Eventually(() => Show().Contains("have already been accepted")), Show());
+        Assert.True(Eventually(() => Show().Contains("lStatus: The scores for this competitor have already been accepted")), Show());
 
         Sql("DELETE FROM PanelStatus");
         Tablet.Command("tap btnSubmit");

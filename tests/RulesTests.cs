@@ -82,7 +82,7 @@ public class DataRulesTests
 
     [Theory]
     [InlineData("127.0.0.1", "nosuchdb", "There is no competition database called 'nosuchdb' on the current server")]
-    [InlineData("127.0.0.2", Database, "Unable to contact the competition database server (127.0.0.2)")]
+    [InlineData("127.0.0.2", Database, "Unable to contact the competition database server (127.0.0.2) - 'failed to connect' reported")]
     public void FailedLoad_ShowsTheFriendlyError(string server, string database, string expected)
     {
         Join(server, database);
