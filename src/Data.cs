@@ -73,9 +73,8 @@ namespace D_Judge
             scores.GymnastID = 0;
             scores.Round = 1;
 
-            // Only the skills and the penalty (slots 0 to 10) are reset here; the bonus and clear
-            // slots are not touched.
-            for (int i = 0; i < 11; i++)
+            // Every slot is reset, so no penalty or bonus is left over from the last gymnast.
+            for (int i = 0; i <= Scores.MaxIndex; i++)
             {
                 scores.Tariffs[i] = noScore;
             }
@@ -243,7 +242,7 @@ namespace D_Judge
 
 
                         // Reset the tariffs for now in case any of the next stage fails
-                        for (int i = 0; i < 11; i++)
+                        for (int i = 0; i <= Scores.MaxIndex; i++)
                         {
                             scores.Tariffs[i] = noScore;
                         }
@@ -459,6 +458,8 @@ namespace D_Judge
                     }
                     // We got this far, so it is OK to proceed with saving the scores
                     reader.Close();
+                    // The delete and the insert stand or fall together, so a failed insert keeps the old row.
+                    await using var transaction = await conn.BeginTransactionAsync(ct);
 
                     // Delete any existing scores
                     LastFriendlyError = "Error clearing out the old scores before update.";
@@ -493,6 +494,7 @@ namespace D_Judge
                     SQL += ")";
                     command.CommandText = SQL;
                     await command.ExecuteNonQueryAsync(ct);
+                    await transaction.CommitAsync(ct);
 
                     // Mark the judge/panelstatus as ScoresOK
                     if (await SetPanelStatusAsync(settings.JudgeNumber, scores.GymnastID.ToString(), "ScoreOK", ct))
@@ -595,9 +597,9 @@ namespace D_Judge
             try
             {
                 await using var conn = await OpenConnectionAsync(ct);
-                // DMTOneSkill must follow DMTFrom7 in the row order for the defaults below to end
-                // up right; the loop stops after DMTOneSkill.
-                using (NpgsqlCommand command = new NpgsqlCommand("SELECT Name, Svalue, IValue from Settings WHERE Name IN ('DMTFrom7', 'DMTOneSkill')", conn))
+                // ORDER BY Name puts DMTOneSkill after DMTFrom7, as the defaults below need; the
+                // loop stops after DMTOneSkill.
+                using (NpgsqlCommand command = new NpgsqlCommand("SELECT Name, Svalue, IValue from Settings WHERE Name IN ('DMTFrom7', 'DMTOneSkill') ORDER BY Name", conn))
                 {
                     using (var reader = await command.ExecuteReaderAsync(ct))
                     {

@@ -150,11 +150,12 @@ namespace D_Judge
 				newTotal[i] = newTotal[i - 1] + Math.Max(0, Tariffs[i]) / 10.0;
 			}
 
-			// The penalty, bonus and clear slots all carry the ten-skill total unchanged.
-			newTotal[PenaltyIndex] = newTotal[9];
-			newTotal[BonusIndex] = newTotal[PenaltyIndex];
+			// The penalty is taken off the ten-skill total, then the bonus added; the clear slot
+			// carries the final total.
+			newTotal[PenaltyIndex] = newTotal[9] - Math.Max(0, Tariffs[PenaltyIndex]) / 10.0;
+			newTotal[BonusIndex] = newTotal[PenaltyIndex] + Math.Max(0, Tariffs[BonusIndex]) / 10.0;
 			newTotal[PenaltyIndex] = newTotal[PenaltyIndex];
-			newTotal[ClearIndex] = newTotal[PenaltyIndex];
+			newTotal[ClearIndex] = newTotal[BonusIndex];
 
 			Totals = newTotal;
 

@@ -17,6 +17,7 @@ namespace D_Judge
         private Settings settings;
         private Scores scores;
         private Data data;
+        private int VersionN = -3;
 
         public UDPListener(Data data)
         {
@@ -36,18 +37,19 @@ namespace D_Judge
                 try
                 {
                     var result = await udp.ReceiveAsync(ct); // supports cancellation
-                    await HandlePacketAsync(result.Buffer, udp, ct);
+                    await HandlePacketAsync(result.Buffer, result.RemoteEndPoint, udp, ct);
                 }
                 catch (OperationCanceledException) { break; }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Console.WriteLine($"=======================>Packet not handled: {ex.Message}");
                     // keep listening
                     continue;
                 }
             }
         }
 
-        private async Task HandlePacketAsync(byte[] bytes, UdpClient listener, CancellationToken ct )
+        private async Task HandlePacketAsync(byte[] bytes, IPEndPoint groupEP, UdpClient listener, CancellationToken ct )
         {
             string[] parts;
             string txt = "";
@@ -57,9 +59,7 @@ namespace D_Judge
             int Comp = 0;
             int JudgeNo = 0;
             int Version = 0;
-            int VersionN = -3;
             int waittime = 0;
-            IPEndPoint groupEP = new IPEndPoint(IPAddress.Any, 0);
             
             if (waittime == 0 && await settings.ProcessingLock.WaitAsync(0, ct) == true)
             {

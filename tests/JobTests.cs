@@ -28,16 +28,18 @@ public class JobTests(TabletFixture fixture)
     {
         Assert.Contains("lCompetition: Winter Open", fixture.StartScreen);
         Assert.Contains("eT2: [2.0]", fixture.StartScreen);
+        Assert.Contains("lTotal: 3.3", fixture.StartScreen);
         Assert.Equal([14, 20, -1, -1, -1, -1, -1, -1, -1, -1, 3, 2], fixture.RestoredTariffs[..12]);
     }
 
     [Fact]
     public void Join_StoresSettingsMarksThePanelAndShowsTheCompetition()
     {
-        Tablet.Invoke(() => Scores.Competition = "");
+        Tablet.Invoke(() => (Scores.Competition, Scores.DMTFrom7) = ("", false));
         Send($"TScore|Join|1|9|1|127.0.0.1|{Database}|0|127.0.1.1");
         Assert.True(Eventually(() => Show().Contains("lStatus: Joined panel 1")), Show());
         Assert.Contains("lCompetition: Winter Open", Show());
+        Assert.Equal((true, 7), (Scores.DMTFrom7, Scores.DMTOneSkill));
         Assert.Equal(("127.0.0.1", Database, "127.0.1.1"), (Settings.DBServer, Settings.DBName, Settings.MyIPAddr));
         Assert.Equal("127.0.1.1", Preferences.Default.Get("MyIPAddr", ""));
         Assert.Equal("127.0.1.1", Sql("SELECT BindJ9 FROM Panels WHERE Panel = 1"));
@@ -48,8 +50,10 @@ public class JobTests(TabletFixture fixture)
     {
         Sql("INSERT INTO Entrants VALUES (102, 'Bea Jones', 'Bounce', 'B', 'F', '13-14', 1) ON CONFLICT DO NOTHING");
         Sql("DELETE FROM PanelStatus");
+        Tablet.Invoke(() => Scores.Tariffs[Scores.BonusIndex] = 2);
         Send("TScore|Next|1|9|2|102");
         Assert.True(Eventually(() => Show().Contains("lStatus: There is currently no gymnast selected for scoring on panel 1")), Show());
+        Assert.Contains("lTotal: 0.0", Show());
         Current(102, "Bea Jones", round: 2);
         Assert.True(Eventually(() => Show().Contains("lStatus:  \n")), Show());
         string screen = Show();
@@ -65,9 +69,9 @@ public class JobTests(TabletFixture fixture)
     public void Test_ShowsAndTotalsTheListedTariffs()
     {
         Current(101, "Alex Smith");
-        Send("TScore|Test|1|9|3|101|14,20,35");
+        Send("TScore|Test|1|9|3|101|14,20,35,-1,-1,-1,-1,-1,-1,-1,5,1");
         Assert.True(Eventually(() => Show().Contains("eT3: [3.5]")), Show());
-        Assert.Contains("lTotal: 6.9", Show());
+        Assert.Contains("lTotal: 6.5", Show());
     }
 
     [Fact]
@@ -80,11 +84,12 @@ public class JobTests(TabletFixture fixture)
     [Fact]
     public void TypingTariffs_RecalculatesTheTotal()
     {
+        // Alex Smith's stored penalty 0.3 and bonus 0.2 count in the total too.
         Current(101, "Alex Smith");
         Tablet.Command("type eT1 1.4");
-        Assert.Contains("lTotal: 3.4", Tablet.Command("type eT2 2.0"));
+        Assert.Contains("lTotal: 3.3", Tablet.Command("type eT2 2.0"));
         string screen = Tablet.Command("type eT2 two");
-        Assert.Contains("lTotal: 1.4", screen);
+        Assert.Contains("lTotal: 1.3", screen);
         Assert.Contains("eT2: [-]", screen);
         Assert.Equal(-1, Scores.Tariffs[1]);
     }
@@ -98,10 +103,11 @@ public class JobTests(TabletFixture fixture)
 
         Tablet.Command("type eT1 1.4");
         Tablet.Command("type eT5 2.0");
+        Tablet.Invoke(() => (Scores.Tariffs[Scores.PenaltyIndex], Scores.Tariffs[Scores.BonusIndex]) = (3, 2));
         Tablet.Command("tap btnSubmit");
         Assert.True(Eventually(() => Output.ToString().Contains("Toast: Scores saved")));
         Assert.Equal("ScoreOK", Sql("SELECT StatusJ9 FROM PanelStatus WHERE Entrant = 103"));
-        Assert.Equal("14,-1,-1,-1,20,-1,-1,-1,-1,-1,,-1,-1", Sql("SELECT concat_ws(',', D1, D2, D3, D4, D5, D6, D7, D8, D9, D10, coalesce(D11::text, ''), Pen, Bon) FROM Scores WHERE Entrant = -103 AND Judge = 9"));
+        Assert.Equal("14,-1,-1,-1,20,-1,-1,-1,-1,-1,,3,2", Sql("SELECT concat_ws(',', D1, D2, D3, D4, D5, D6, D7, D8, D9, D10, coalesce(D11::text, ''), Pen, Bon) FROM Scores WHERE Entrant = -103 AND Judge = 9"));
 
         Sql("UPDATE PanelStatus SET Status = 'Approved'");
         Tablet.Command("tap btnSubmit");

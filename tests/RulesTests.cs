@@ -13,18 +13,21 @@ namespace D_Judge.Tests;
 public class ScoresRulesTests
 {
     [Fact]
-    public void Recalculate_AddsTenthsAsRunningTotalsWithUnsetAsZero()
+    public void Recalculate_AddsTenthsAsRunningTotalsWithUnsetAsZeroLessPenaltyPlusBonus()
     {
         Scores scores = new();
         scores.Tariffs[0] = 14;
         scores.Tariffs[2] = 20;
         scores.Tariffs[9] = 5;
         scores.Tariffs[Scores.PenaltyIndex] = 3;
+        scores.Tariffs[Scores.BonusIndex] = 5;
         scores.Recalculate();
         Assert.Equal(1.4, scores.Totals[1], 9);
         Assert.Equal(3.4, scores.Totals[2], 9);
         Assert.Equal(3.9, scores.Totals[9], 9);
-        Assert.All(scores.Totals[Scores.PenaltyIndex..], total => Assert.Equal(scores.Totals[9], total));
+        Assert.Equal(3.6, scores.Totals[Scores.PenaltyIndex], 9);
+        Assert.Equal(4.1, scores.Totals[Scores.BonusIndex], 9);
+        Assert.Equal(4.1, scores.Totals[Scores.MaxIndex], 9);
     }
 
     [Theory]
@@ -88,7 +91,7 @@ public class DataRulesTests
         Join(server, database);
         try
         {
-            Send("TScore|Next|1|9|2|101");
+            Send("TScore|Next|1|9|5|101");
             Assert.True(Eventually(() => Show().Contains(expected)), Show());
         }
         finally

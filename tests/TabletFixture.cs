@@ -89,7 +89,7 @@ public class TabletFixture
         Sql(File.ReadAllText(Path.Combine(root, "db", "schema.sql")));
         Sql("INSERT INTO Competition VALUES ('Winter Open', 'City Hall', '14/12/2026')");
         Sql("INSERT INTO TSVersion VALUES ('80.03.05')");
-        Sql("INSERT INTO Settings (Name, SValue, IValue) VALUES ('DMTFrom7', 'Y', ''), ('DMTOneSkill', '', '7')");
+        Sql("INSERT INTO Settings (Name, SValue, IValue) VALUES ('DMTOneSkill', '', '7'), ('DMTFrom7', 'Y', '')");
         Sql("INSERT INTO Classes VALUES (1, 'Senior', 'TRI', '58')");
         Sql("INSERT INTO Entrants VALUES ($1, $2, 'Spring TC', 'A', 'F', '17+', 1)", 101, "Alex Smith");
         Sql("INSERT INTO Panels VALUES (1, '')");
