@@ -49,7 +49,7 @@ public partial class App : Application
         string LogFolder = FileSystem.Current.AppDataDirectory;
         // The timestamp goes down to fractions of a second, so each launch gets its own log file.
         LogFile = $"{LogFolder}/Log_{DateTime.Now.ToString("yyyyMMddHHmmss_fffff")}.txt";
-        var temp = File.Create(LogFile); temp.Close();
+        File.Create(LogFile).Close();
         // The StreamWriter opens the empty file just created and stays open for the app's
         // lifetime.
         writer = new StreamWriter(LogFile);
@@ -66,11 +66,8 @@ public partial class App : Application
         // tablet was held at launch.
         if (screenWidth < screenHeight)
         {
-            double h = screenWidth;
-            double w = screenHeight;
-            screenHeight = h;
-            screenWidth = w;
-        };
+            (screenWidth, screenHeight) = (screenHeight, screenWidth);
+        }
 
         // On very high resolution/density devices, everything looks too small as it is scaled down from from
         // a high resolution. We can correct this by reducing the pixel density slightly, but not all the way to 1.
