@@ -16,7 +16,6 @@ namespace D_Judge
         private const int listenPort = 11001;
         private Settings settings;
         private Scores scores;
-        private Data data;
         private int VersionN = -3;
 
         public UDPListener(Data data)
@@ -29,7 +28,6 @@ namespace D_Judge
             _ct = ct;
             settings = (Microsoft.Maui.Controls.Application.Current as App).settings;
             scores = (Microsoft.Maui.Controls.Application.Current as App).scores;
-            data = (Microsoft.Maui.Controls.Application.Current as App).data;
             using var udp = new UdpClient(listenPort);
 
             while (!ct.IsCancellationRequested)
@@ -53,15 +51,14 @@ namespace D_Judge
         {
             string[] parts;
             string txt = "";
-            string newDB = "";
+            string newDBServer = "";
             string newDBName = "";
             string MyIPAddr = "";
-            int Comp = 0;
+            int PanelNo = 0;
             int JudgeNo = 0;
             int Version = 0;
-            int waittime = 0;
-            
-            if (waittime == 0 && await settings.ProcessingLock.WaitAsync(0, ct) == true)
+
+            if (await settings.ProcessingLock.WaitAsync(0, ct))
             {
                 try
                 {
@@ -73,7 +70,7 @@ namespace D_Judge
                     {
                         if (parts[0] == "TScore")
                         {
-                            Comp = Utils.SafeStringToInt(parts[2], 0);
+                            PanelNo = Utils.SafeStringToInt(parts[2], 0);
                             JudgeNo = Utils.SafeStringToInt(parts[3], 0);
                             Version = Utils.SafeStringToInt(parts[4], 0);
                             int PassNo = 0;
@@ -81,7 +78,7 @@ namespace D_Judge
                             {
                                 PassNo = Utils.SafeStringToInt(parts[7], 0);
                             }
-                            if (Comp == settings.Panel || Comp < 1)
+                            if (PanelNo == settings.Panel || PanelNo < 1)
                             {
                                 if (JudgeNo == settings.JudgeNumber || JudgeNo < 1)
                                 {
@@ -94,7 +91,7 @@ namespace D_Judge
                                                 {
                                                     if (parts[1] == "Join")
                                                     {
-                                                        newDB = parts[5];
+                                                        newDBServer = parts[5];
                                                         newDBName = parts[6];
                                                         if (parts.Length > 8)
                                                             MyIPAddr = parts[8];
@@ -103,7 +100,7 @@ namespace D_Judge
                                                         //update my IP address
                                                         if (MyIPAddr != "")
                                                         {
-                                                            if (settings.DBServer != newDB ||
+                                                            if (settings.DBServer != newDBServer ||
                                                                 settings.DBName != newDBName ||
                                                                 settings.MyIPAddr != MyIPAddr ||
                                                                 !settings.Initialised)
@@ -111,13 +108,13 @@ namespace D_Judge
                                                                 Console.WriteLine($"=======================>Setting database and server");
                                                                 settings.Initialised = true;
                                                                 settings.MyIPAddr = MyIPAddr;
-                                                                settings.DBServer = newDB;
+                                                                settings.DBServer = newDBServer;
                                                                 settings.DBName = newDBName;
                                                                 settings.SaveSettings();
-                                                                if (await data.GetCompInfoAsync(ct))
+                                                                if (await _data.GetCompInfoAsync(ct))
                                                                 {
-                                                                    await data.GetCompSettingsAsync(ct);
-                                                                    data.ResetScores();
+                                                                    await _data.GetCompSettingsAsync(ct);
+                                                                    _data.ResetScores();
                                                                 }
 
                                                                 await _data.SetPanelJoinedAsync(MyIPAddr, ct);
@@ -129,7 +126,7 @@ namespace D_Judge
                                                             else
                                                             {
                                                                 Console.WriteLine($"=======================>Already joined with these settings, tell TScore but don't alert user");
-                                                                await data.SetPanelJoinedAsync(settings.MyIPAddr, ct);
+                                                                await _data.SetPanelJoinedAsync(settings.MyIPAddr, ct);
                                                             }
                                                         }
 
@@ -140,7 +137,7 @@ namespace D_Judge
                                                     {
                                                         VersionN = (Version < 0 ? 0 : Version);
                                                         Console.WriteLine($"=======================>Getting next entrant\n");
-                                                        await data.GetCurrentEntrantAsync(ct);
+                                                        await _data.GetCurrentEntrantAsync(ct);
 
                                                         WeakReferenceMessenger.Default.Send<ReloadMessage>(new(listener));
                                                     }
@@ -155,7 +152,7 @@ namespace D_Judge
                                                     {
                                                         Console.WriteLine($"=======================>Submitting test score\n");
                                                         string[] Tariffs = txt.Split(",");
-                                                        for (int i = 0; i < 13; i++)
+                                                        for (int i = 0; i <= Scores.MaxIndex; i++)
                                                         {
                                                             if (Tariffs.Length > i)
                                                             {
