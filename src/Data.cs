@@ -220,7 +220,7 @@ namespace D_Judge
                         // stored scores looked up below match the pass being judged.
                         if (settings.PassNumber > 0)
                         {
-                            // We are running a split competition, so ignore the round constantrolled by the menus and 
+                            // We are running a split competition, so ignore the round controlled by the menus and 
                             // use the round we together from the panel selected in settings
                             scores.Round = settings.PassNumber;
                         }
@@ -282,7 +282,7 @@ namespace D_Judge
                             else
                             {
                                 // no tariffs in the scores table - reset them
-                                for (int i = 0; i <= 12; i++)
+                                for (int i = 0; i <= Scores.MaxIndex; i++)
                                 {
                                     scores.Tariffs[i] = noScore;
                                 }
@@ -377,7 +377,7 @@ namespace D_Judge
             catch (Exception ex)
             {
                 SetSQLError(ex.ToString());
-                LastFriendlyError = "Error updating the panel status"; ;
+                LastFriendlyError = "Error updating the panel status";
             }
             return false;
         }
@@ -689,9 +689,7 @@ namespace D_Judge
                 LastSQLError.Contains("relation \"entrants\" does not exist") ||
                 LastSQLError.Contains("relation \"settings\" does not exist") ||
                 LastSQLError.Contains("relation \"scores\" does not exist") ||
-                LastSQLError.Contains("relation \"panels\" does not exist") ||
-                LastSQLError.Contains("relation \"scores\" does not exist") ||
-                LastSQLError.Contains("relation \"scores\" does not exist"))
+                LastSQLError.Contains("relation \"panels\" does not exist"))
             {
                 if (settings.DBName == "")
                 {
