@@ -154,7 +154,6 @@ namespace D_Judge
 			// carries the final total.
 			newTotal[PenaltyIndex] = newTotal[9] - Math.Max(0, Tariffs[PenaltyIndex]) / 10.0;
 			newTotal[BonusIndex] = newTotal[PenaltyIndex] + Math.Max(0, Tariffs[BonusIndex]) / 10.0;
-			newTotal[PenaltyIndex] = newTotal[PenaltyIndex];
 			newTotal[ClearIndex] = newTotal[BonusIndex];
 
 			Totals = newTotal;
@@ -164,7 +163,7 @@ namespace D_Judge
 
 		public int NextDeduction()
 		{
-			int lastSkill = 10;
+			int lastSkill = maxSkills;
 
 			if (Discipline == "DMT")
 				lastSkill = 2;
