@@ -143,7 +143,7 @@ public partial class SettingsPage : ContentPage
         if (settings.DBServer == "" || //If one of these is blank there is no point attempting a database connection
             settings.DBName == "")
         {
-            ((App)Application.Current).data.ResetCompetition();
+            data.ResetCompetition();
             WeakReferenceMessenger.Default.Send(new SendItemMessage("Settings Changed"));
         }
         else
@@ -168,7 +168,7 @@ public partial class SettingsPage : ContentPage
                                                 "OK");
                           }
                         );
-                    ((App)Application.Current).data.ResetCompetition();
+                    data.ResetCompetition();
                     WeakReferenceMessenger.Default.Send(new SendItemMessage("Settings Changed"));
                 }
                 else
